@@ -1,0 +1,9 @@
+namespace MovieMaker.LogFactory
+{
+    public enum LogType
+    {
+        Info,
+        Warn,
+        Error
+    }
+}

@@ -1,0 +1,7 @@
+namespace MovieMaker.Translation
+{
+    public class Language
+    {
+        public string Alias { get; set; }
+    }
+}

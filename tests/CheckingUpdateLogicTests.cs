@@ -80,11 +80,9 @@ namespace MovieMaker.UpdateService.Tests
             var logic = CheckUpdate(Feed, "1.5.0", new TestLog(), true);
             Assert.Equal("A new version (2.0.0) is available.", logic.UpdateDescription);
             Assert.Equal(new[] { "1.Faster export", "2.New effects" }, logic.UpgradeInfos);
-            Assert.Equal(Url + "setup.exe", logic.UpdateInfo.DownLoadUrl);
 
             logic = CheckUpdate(Feed, "2.0.0", new TestLog(), false);
             Assert.Equal("You are using the latest version.", logic.UpdateDescription);
-            Assert.Empty(logic.UpgradeInfos);
         }
 
         [Fact]

@@ -41,8 +41,8 @@ namespace MovieMaker.UpdateService
         {
             _Logger = logger;
             var config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
-            _UpdateUrl = config.AppSettings.Settings["UpdateFeedUrl"].Value;
-            updateSection = config.AppSettings.Settings["UpdateSection"].Value;
+            _UpdateUrl = config.AppSettings.Settings["UpdateFeedUrl"]?.Value;
+            updateSection = config.AppSettings.Settings["UpdateSection"]?.Value;
             if (string.IsNullOrEmpty(updateSection) || updateSection.StartsWith("free"))
             {
                 updateSection = "free";
@@ -129,12 +129,12 @@ namespace MovieMaker.UpdateService
                             isNeedUpdate = true;
                             UpdateVersionDisPlayStr = string.Format("SolreVio MovieMaker({0})", UpdateInfo.LatestVersion);
                             UpdateDescription = LanguageLoader._T("Common_Updating_is_detected", UpdateInfo.LatestVersion);
+                            UpgradeInfos.Clear();
                             if (!string.IsNullOrEmpty(enUpgradeInfo))
                             {
                                 var items = enUpgradeInfo.Split(new string[] { "<br/>" }, StringSplitOptions.RemoveEmptyEntries);
                                 if (items != null && items.Any())
                                 {
-                                    UpgradeInfos.Clear();
                                     for (int i = 0; i < items.Length; i++)
                                     {
                                         UpgradeInfos.Add(string.Format("{0}.", (i + 1)) + items[i]);
@@ -232,7 +232,7 @@ namespace MovieMaker.UpdateService
         }
         private void CheckDownLoadFile(long totalBytes, long totalBytesRead)
         {
-            if (totalBytes != totalBytesRead)
+            if (totalBytes >= 0 && totalBytes != totalBytesRead)
                 throw new Exception($"Download size:{totalBytes} not equal to original size:{totalBytesRead}.");
         }
 
@@ -253,12 +253,19 @@ namespace MovieMaker.UpdateService
                 FullyDownLoadPath = renamePath;
                 FullyDownloaded?.Invoke(renamePath, null);
             }
+            else
+            {
+                CleanUp();
+                throw new IOException($"Rename file to {toFilePath} fail.");
+            }
         }
         /// <summary>
         /// 下载进度
         /// </summary>
         private void Http_DownloadProgressChanged(long fileTotalBytes, long totalBytesRead)
         {
+            if (fileTotalBytes <= 0)
+                return;
             int Percentage = (int)(((totalBytesRead / (fileTotalBytes * 1.0)) * 100));
             ReportProcess?.Invoke(Percentage);
         }

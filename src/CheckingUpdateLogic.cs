@@ -22,10 +22,10 @@ namespace MovieMaker.UpdateService
     {
         private const int ReadWriteTimeout = 3000;
         private bool _IsDownLoading = false;
-        private CancellationTokenSource cancellationToken;
+        private CancellationTokenSource cancellationTokenSource;
         private string _UpdateUrl;
         private string updateSection;
-        private string enUpgradeInfo;
+        private string upgradeInfo;
         public delegate void DownLoadErrorHandler(Exception exception);
         public delegate void ReportProcessHandler(int Percentage);
         public string CurrentVersion { get; private set; }
@@ -60,27 +60,27 @@ namespace MovieMaker.UpdateService
         }
         private void TransformingToObject(Stream stream)
         {
-            const string section = "LatestVersion";
-            const string key = "CheckUpdateDownLoadUrl";
-            INIConfigSource iis = new INIConfigSource();
+            const string versionKey = "LatestVersion";
+            const string downLoadUrlKey = "CheckUpdateDownLoadUrl";
+            INIConfigSource ini = new INIConfigSource();
             try
             {
-                iis.Load(stream);
+                ini.Load(stream);
                 UpdateInfo = new UpdateInfo();
                 UpdateInfo.Name = updateSection;
-                UpdateInfo.LatestVersion = iis.Reader(updateSection, section);
-                UpdateInfo.DownLoadUrl = iis.Reader(updateSection, key);
-                enUpgradeInfo = iis.Reader("UpgradeInfo", "en");
+                UpdateInfo.LatestVersion = ini.Reader(updateSection, versionKey);
+                UpdateInfo.DownLoadUrl = ini.Reader(updateSection, downLoadUrlKey);
+                upgradeInfo = ini.Reader("UpgradeInfo", "en");
                 var curlanguage = LanguageLoader.GetCurrentLanguage();
                 if (curlanguage != null)
                 {
                     if (curlanguage.Alias == "ja")
                     {
-                        enUpgradeInfo = iis.Reader("UpgradeInfo", "ja");
+                        upgradeInfo = ini.Reader("UpgradeInfo", "ja");
                     }
                     else if (curlanguage.Alias == "de")
                     {
-                        enUpgradeInfo = iis.Reader("UpgradeInfo", "de");
+                        upgradeInfo = ini.Reader("UpgradeInfo", "de");
                     }
                 }
             }
@@ -130,9 +130,9 @@ namespace MovieMaker.UpdateService
                             UpdateVersionDisPlayStr = string.Format("SolreVio MovieMaker({0})", UpdateInfo.LatestVersion);
                             UpdateDescription = LanguageLoader._T("Common_Updating_is_detected", UpdateInfo.LatestVersion);
                             UpgradeInfos.Clear();
-                            if (!string.IsNullOrEmpty(enUpgradeInfo))
+                            if (!string.IsNullOrEmpty(upgradeInfo))
                             {
-                                var items = enUpgradeInfo.Split(new string[] { "<br/>" }, StringSplitOptions.RemoveEmptyEntries);
+                                var items = upgradeInfo.Split(new string[] { "<br/>" }, StringSplitOptions.RemoveEmptyEntries);
                                 if (items != null && items.Any())
                                 {
                                     for (int i = 0; i < items.Length; i++)
@@ -142,7 +142,7 @@ namespace MovieMaker.UpdateService
                                 }
                                 else
                                 {
-                                    _Logger.Log(LogType.Warn, enUpgradeInfo);
+                                    _Logger.Log(LogType.Warn, upgradeInfo);
                                 }
                             }
                         }
@@ -163,8 +163,8 @@ namespace MovieMaker.UpdateService
         public void HttpDownLoadFile()
         {
             FullyDownLoadPath = string.Empty;
-            cancellationToken = new CancellationTokenSource();
-            var ct = cancellationToken.Token;
+            cancellationTokenSource = new CancellationTokenSource();
+            var ct = cancellationTokenSource.Token;
             tempFileName = string.Format("Temp{0}.temp", Guid.NewGuid());
             IsDownLoading = true;
             var task = Task.Factory.StartNew(() =>
@@ -176,12 +176,12 @@ namespace MovieMaker.UpdateService
                     request.Timeout = ReadWriteTimeout;
                     request.ReadWriteTimeout = ReadWriteTimeout;
                     request.UserAgent = HttpWebService.UserAgent;
-                    using (var reponse = request.GetResponse())
+                    using (var response = request.GetResponse())
                     {
                         long totalBytes = 0;
-                        long fileTotalBytes = 0;
-                        CopyNetworkStream(reponse, ct, out totalBytes, out fileTotalBytes);
-                        CheckDownLoadFile(totalBytes, fileTotalBytes);
+                        long totalBytesRead = 0;
+                        CopyNetworkStream(response, ct, out totalBytes, out totalBytesRead);
+                        CheckDownLoadFile(totalBytes, totalBytesRead);
                         Http_DownloadFileCompleted();
                     }
                     IsDownLoading = false;
@@ -211,7 +211,7 @@ namespace MovieMaker.UpdateService
             using (var responseStream = response.GetResponseStream())
             {
                 responseStream.ReadTimeout = ReadWriteTimeout;
-                using (var reader = new FileStream(path, FileMode.Create))
+                using (var fileStream = new FileStream(path, FileMode.Create))
                 {
                     while (true)
                     {
@@ -224,7 +224,7 @@ namespace MovieMaker.UpdateService
                         if (bytesRead <= 0)
                             break;
                         totalBytesRead += bytesRead;
-                        reader.Write(bytes, 0, bytesRead);
+                        fileStream.Write(bytes, 0, bytesRead);
                         Http_DownloadProgressChanged(totalBytes, totalBytesRead);
                     }
                 }
@@ -274,11 +274,11 @@ namespace MovieMaker.UpdateService
         /// </summary>
         public void CancelDownLoad()
         {
-            if (cancellationToken != null)
+            if (cancellationTokenSource != null)
             {
-                if (!cancellationToken.IsCancellationRequested)
+                if (!cancellationTokenSource.IsCancellationRequested)
                 {
-                    cancellationToken.Cancel();
+                    cancellationTokenSource.Cancel();
                 }
 
             }

@@ -178,9 +178,7 @@ namespace MovieMaker.UpdateService
                     request.UserAgent = HttpWebService.UserAgent;
                     using (var response = request.GetResponse())
                     {
-                        long totalBytes = 0;
-                        long totalBytesRead = 0;
-                        CopyNetworkStream(response, ct, out totalBytes, out totalBytesRead);
+                        CopyNetworkStream(response, ct, out long totalBytes, out long totalBytesRead);
                         CheckDownLoadFile(totalBytes, totalBytesRead);
                         Http_DownloadFileCompleted();
                     }
